@@ -15,7 +15,10 @@ const statuses = {
 let context, page, lastAsk = 0;
 
 const send = message => process.stdout.write(JSON.stringify(message) + '\n');
-const isNavigation = request => request.isNavigationRequest() && request.frame() === page.mainFrame();
+// A new window's first request has no frame yet, and frame() throws: it is not this page's.
+const isNavigation = request => {
+  try { return request.isNavigationRequest() && request.frame() === page.mainFrame(); } catch { return false; }
+};
 
 // Raises an event on the C# side and waits for its answer: Cancel or Handled.
 const ask = (event, data) => new Promise(resolve => {

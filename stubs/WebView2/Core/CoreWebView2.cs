@@ -24,6 +24,7 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2Settings
     {
+        // Kept only: Chromium's own status bubble cannot be turned off from outside.
         public bool IsStatusBarEnabled { get; set; } = true;
     }
 
