@@ -16,17 +16,18 @@ let markedLots = new Set();
 let lastRightUp = null;
 
 const amount = row => BigInt(row.quantity) * BigInt(row.cents);
+const cells = row => [row.lot, row.quantity, decimal(BigInt(row.cents), 2), decimal(amount(row), 2)];
 
 function exportRows(separator) {
   const total = allocation.rows.reduce((sum, row) => sum + amount(row), 0n);
   return [
     ['Lot', 'Quantity', 'Unit price', 'Amount'],
-    ...allocation.rows.map(row => [row.lot, row.quantity, decimal(BigInt(row.cents), 2), decimal(amount(row), 2)]),
+    ...allocation.rows.map(cells),
     ['Total', allocation.quantity, '', decimal(total, 2)],
     ['Target unit price', allocation.target],
     ['Weighted average', allocation.weightedAverage],
     ['Total difference', allocation.totalDifference],
-  ].map(cells => cells.join(separator)).join('\r\n');
+  ].map(fields => fields.join(separator)).join('\r\n');
 }
 
 // Only a calculated allocation is kept, so a rejected input leaves the kept state as it was.
@@ -39,7 +40,7 @@ function render() {
     const line = document.createElement('tr');
     line.dataset.lot = row.lot;
     line.classList.toggle('is-marked', markedLots.has(row.lot));
-    for (const text of [row.lot, row.quantity, decimal(BigInt(row.cents), 2), decimal(amount(row), 2)]) line.insertCell().textContent = text;
+    for (const text of cells(row)) line.insertCell().textContent = text;
     return line;
   }));
   document.getElementById('average').textContent = allocation ? allocation.weightedAverage : '';

@@ -67,8 +67,9 @@ function allocate(quantityText, targetText, random = Math.random) {
   const exact = size * price;
   const best = (exact + GRID / 2n) / GRID;
   const average = total => decimal((total * 200n + size) / (2n * size), 10);
+  const gap = best * GRID - exact;
   // Balanced: the average is within 0.000005 of the target, so the total within 500 x quantity.
-  if ((best * GRID - exact > 0n ? best * GRID - exact : exact - best * GRID) > 500n * size)
+  if ((gap < 0n ? -gap : gap) > 500n * size)
     throw new Error(`${quantity} at ${target} cannot be balanced on the 0.05 grid: the nearest total, ` +
       `${decimal(best * GRID / CENT, 2)}, averages ${average(best * GRID)}, more than 0.000005 from the target.`);
   if (best < size) throw new Error(`${target} is too low to split into lots priced above 0 on the 0.05 grid.`);
