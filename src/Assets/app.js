@@ -15,7 +15,6 @@ let generating = false;
 let markedLots = new Set();
 let lastRightUp = null;
 
-const amount = row => BigInt(row.quantity) * BigInt(row.cents);
 const cells = row => [row.lot, row.quantity, decimal(BigInt(row.cents), 2), decimal(amount(row), 2)];
 
 function exportRows(separator) {

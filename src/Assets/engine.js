@@ -11,6 +11,9 @@ function decimal(value, places) {
   return (value < 0n ? '-' : '') + digits.slice(0, -places) + '.' + digits.slice(-places);
 }
 
+// A row's amount in cents.
+const amount = row => BigInt(row.quantity) * BigInt(row.cents);
+
 function parseInput(quantityText, targetText) {
   const quantity = String(quantityText).trim();
   const target = String(targetText).trim();
@@ -66,21 +69,22 @@ function allocate(quantityText, targetText, random = Math.random) {
   const size = BigInt(quantity);
   const exact = size * price;
   const best = (exact + GRID / 2n) / GRID;
+  const bestTotal = best * GRID;
   const average = total => decimal((total * 200n + size) / (2n * size), 10);
-  const gap = best * GRID - exact;
+  const gap = bestTotal - exact;
   // Balanced: the average is within 0.000005 of the target, so the total within 500 x quantity.
   if ((gap < 0n ? -gap : gap) > 500n * size)
     throw new Error(`${quantity} at ${target} cannot be balanced on the 0.05 grid: the nearest total, ` +
-      `${decimal(best * GRID / CENT, 2)}, averages ${average(best * GRID)}, more than 0.000005 from the target.`);
+      `${decimal(bestTotal / CENT, 2)}, averages ${average(bestTotal)}, more than 0.000005 from the target.`);
   if (best < size) throw new Error(`${target} is too low to split into lots priced above 0 on the 0.05 grid.`);
   const rows = splitLots(quantity, best, price, random).map((lot, index) =>
     ({ lot: index + 1, quantity: lot.quantity, cents: Number(lot.steps * GRID / CENT) }));
-  const total = rows.reduce((sum, row) => sum + BigInt(row.quantity) * BigInt(row.cents), 0n) * CENT;
+  const total = rows.reduce((sum, row) => sum + amount(row), 0n) * CENT;
   return {
     quantity, target, rows,
     weightedAverage: average(total),
     totalDifference: decimal(total - exact, 8),
-    provenBest: total === best * GRID,
+    provenBest: total === bestTotal,
   };
 }
 
