@@ -123,6 +123,9 @@ namespace LotAndBalance
 
         private async void NavigationCompleted(Object sender, CoreWebView2NavigationCompletedEventArgs e)
         {
+            // A navigation cancelled in NavigationStarting also completes, unsuccessfully; the page
+            // stays.
+            if (!e.IsSuccess && e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled) return;
             if (!e.IsSuccess)
             {
                 Fail(new InvalidOperationException("The calculator could not be loaded: " + e.WebErrorStatus));
@@ -302,6 +305,12 @@ namespace LotAndBalance
             await browser.ExecuteScriptAsync("document.getElementById('quantity').value='1000';document.getElementById('calculator').requestSubmit()");
             await WaitForAsync("!document.getElementById('error').hidden");
             completed.Add("Infeasible input displays an error inside desktop app");
+
+            // A link to an outside site is cancelled; the delay lets its failed completion arrive.
+            await browser.ExecuteScriptAsync("location.href='https://outside.example/'");
+            await Task.Delay(500);
+            await WaitForAsync("location.host === 'lot-and-balance.example' && !document.getElementById('error').hidden");
+            completed.Add("Outside link is cancelled and the calculator stays open");
 
             // The report is written without a byte order mark; passed is true only after every
             // check above.

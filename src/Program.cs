@@ -40,7 +40,10 @@ namespace LotAndBalance
             // Returning null for every other assembly leaves normal loading and its failures
             // unchanged.
             if (name != "Microsoft.Web.WebView2.Core" && name != "Microsoft.Web.WebView2.WinForms") return null;
-            return System.Reflection.Assembly.Load(ReadResource("Dependencies." + name + ".dll"));
+            // A library loaded from bytes is resolved again for each library that needs it; the copy
+            // already loaded is returned, so its types stay the same.
+            return AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(assembly => assembly.GetName().Name == name) ??
+                   System.Reflection.Assembly.Load(ReadResource("Dependencies." + name + ".dll"));
         }
 
         internal static byte[] ReadResource(string name)

@@ -49,9 +49,10 @@ const commands = {
       'chrome.webview = { postMessage: value => webviewPostMessage(JSON.stringify(value)) };');
     await context.route('**/*', serve);
     page.on('load', () => send({ event: 'completed', ok: true, status: 'Unknown' }));
+    // Like WebView2, a navigation cancelled on NavigationStarting completes too, as OperationCanceled.
     page.on('requestfailed', request => {
-      if (isNavigation(request) && !cancelled.has(request))
-        send({ event: 'completed', ok: false, status: statuses[request.failure().errorText] || 'Unknown' });
+      if (isNavigation(request)) send({ event: 'completed', ok: false,
+        status: cancelled.has(request) ? 'OperationCanceled' : statuses[request.failure().errorText] || 'Unknown' });
     });
     context.on('page', async popup => { if (await ask('window', {})) popup.close(); });
     return context.browser().version();

@@ -15,7 +15,7 @@ namespace Microsoft.Web.WebView2.Core
 {
     public enum CoreWebView2HostResourceAccessKind { Deny, Allow, DenyCors }
 
-    public enum CoreWebView2WebErrorStatus { Unknown, HostNameNotResolved, CannotConnect, Timeout, ConnectionAborted }
+    public enum CoreWebView2WebErrorStatus { Unknown, HostNameNotResolved, CannotConnect, Timeout, ConnectionAborted, OperationCanceled }
 
     public class WebView2RuntimeNotFoundException : Exception
     {
