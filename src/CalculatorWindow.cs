@@ -123,11 +123,11 @@ namespace LotAndBalance
 
         private async void NavigationCompleted(Object sender, CoreWebView2NavigationCompletedEventArgs e)
         {
-            // A navigation cancelled in NavigationStarting also completes, unsuccessfully; the page
-            // stays.
-            if (!e.IsSuccess && e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled) return;
             if (!e.IsSuccess)
             {
+                // A navigation cancelled in NavigationStarting also completes, unsuccessfully; the
+                // page stays.
+                if (e.WebErrorStatus == CoreWebView2WebErrorStatus.OperationCanceled) return;
                 Fail(new InvalidOperationException("The calculator could not be loaded: " + e.WebErrorStatus));
                 return;
             }
