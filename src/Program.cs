@@ -23,7 +23,7 @@ namespace LotAndBalance
                 if (args.Length == 2 && args[0] == "--self-test")
                 {
                     Directory.CreateDirectory(args[1]);
-                    var details = System.IO.Path.Combine(args[1], "desktop-smoke-test.json");
+                    var details = Path.Combine(args[1], "desktop-smoke-test.json");
                     File.WriteAllText(details, new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(new { passed = false, error = exception.ToString() }));
                     Environment.ExitCode = 1;
                 }
