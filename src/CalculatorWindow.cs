@@ -309,7 +309,7 @@ namespace LotAndBalance
             // A link to an outside site is cancelled; the delay lets its failed completion arrive.
             await browser.ExecuteScriptAsync("location.href='https://outside.example/'");
             await Task.Delay(500);
-            await WaitForAsync("location.host === 'lot-and-balance.example' && !document.getElementById('error').hidden");
+            await WaitForAsync("location.host === '" + AppHost + "' && !document.getElementById('error').hidden");
             completed.Add("Outside link is cancelled and the calculator stays open");
 
             // The report is written without a byte order mark; passed is true only after every
