@@ -8,10 +8,6 @@ const readline = require('readline');
 const folders = {};
 const answers = new Map();
 const cancelled = new Set();
-const statuses = {
-  'net::ERR_NAME_NOT_RESOLVED': 'HostNameNotResolved', 'net::ERR_CONNECTION_REFUSED': 'CannotConnect',
-  'net::ERR_TIMED_OUT': 'Timeout', 'net::ERR_CONNECTION_RESET': 'ConnectionAborted',
-};
 let context, page, lastAsk = 0;
 
 const send = message => process.stdout.write(JSON.stringify(message) + '\n');
@@ -51,8 +47,7 @@ const commands = {
     page.on('load', () => send({ event: 'completed', ok: true, status: 'Unknown' }));
     // Like WebView2, a navigation cancelled on NavigationStarting completes too, as OperationCanceled.
     page.on('requestfailed', request => {
-      if (isNavigation(request)) send({ event: 'completed', ok: false,
-        status: cancelled.has(request) ? 'OperationCanceled' : statuses[request.failure().errorText] || 'Unknown' });
+      if (isNavigation(request)) send({ event: 'completed', ok: false, status: cancelled.has(request) ? 'OperationCanceled' : 'Unknown' });
     });
     context.on('page', async popup => { if (await ask('window', {})) popup.close(); });
     return context.browser().version();

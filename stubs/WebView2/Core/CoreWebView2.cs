@@ -13,9 +13,9 @@ using System.Web.Script.Serialization;
 
 namespace Microsoft.Web.WebView2.Core
 {
-    public enum CoreWebView2HostResourceAccessKind { Deny, Allow, DenyCors }
+    public enum CoreWebView2HostResourceAccessKind { DenyCors }
 
-    public enum CoreWebView2WebErrorStatus { Unknown, HostNameNotResolved, CannotConnect, Timeout, ConnectionAborted, OperationCanceled }
+    public enum CoreWebView2WebErrorStatus { Unknown, OperationCanceled }
 
     public class WebView2RuntimeNotFoundException : Exception
     {
@@ -66,7 +66,7 @@ namespace Microsoft.Web.WebView2.Core
         // The stand-in loads no native loader, so the folder is not used.
         public static void SetLoaderDllFolderPath(string folderPath) { }
 
-        public static async Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder = null, string userDataFolder = null)
+        public static async Task<CoreWebView2Environment> CreateAsync(string browserExecutableFolder, string userDataFolder)
         {
             // The assembly is loaded from bytes and has no location, so host.js is found beside its source.
             string script = Path.Combine(Path.GetDirectoryName(SourceFile()), "..", "host.js");

@@ -13,9 +13,10 @@ namespace Microsoft.Web.WebView2.WinForms
 
         public CoreWebView2 CoreWebView2 { get; private set; }
 
-        public async Task EnsureCoreWebView2Async(CoreWebView2Environment environment = null)
+        public Task EnsureCoreWebView2Async(CoreWebView2Environment environment)
         {
-            if (CoreWebView2 == null) CoreWebView2 = new CoreWebView2(environment ?? await CoreWebView2Environment.CreateAsync());
+            if (CoreWebView2 == null) CoreWebView2 = new CoreWebView2(environment);
+            return Task.CompletedTask;
         }
 
         public Task<string> ExecuteScriptAsync(string script) => CoreWebView2.ExecuteScriptAsync(script);
